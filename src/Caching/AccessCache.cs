@@ -1,6 +1,5 @@
 using Ixdalin.MapView.Client;
 using Ixdalin.MapView.Client.Extensions;
-using Ixdalin.MapView.Client.Filters;
 using Ixdalin.MapView.Client.Models;
 using Ixdalin.MapView.Core.Annotations;
 using Ixdalin.MapViewer.Access.Extensions;

@@ -137,7 +137,7 @@ namespace Ixdalin.MapViewer.Access.States
             var allIds = areaIds.ToList().Concat(deviceIds);
 
             _logger.Verbose("Retrieved {0} areas {1} devices", areaIds.Count, deviceIds.Count);
-            var result = await mapViewClient.States.GetAllAsync(allIds.ToList());
+            var result = await mapViewClient.States.GetAllAsync(allIds.ToList(), null);
             _logger.Verbose($"Retrieved {result.Count} states");
 
             foreach (var state in result)

@@ -1,8 +1,4 @@
-using Ixdalin.MapView.Core;
 using Ixdalin.MapView.Core.Desktop;
-using Ixdalin.MapView.Core.Desktop.Loaders;
-using Ixdalin.MapView.Core.Desktop.Manager;
-using Ixdalin.MapView.Core.Desktop.MapItemUtils.ItemTags;
 using Ixdalin.MapView.Core.Desktop.Properties;
 using Ixdalin.MapView.Core.Desktop.SceneNodes;
 using Ixdalin.MapView.Core.Desktop.States;
@@ -15,9 +11,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Ixdalin.MapViewer.Access.Editors;
-using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using Serilog;
-using Ixdalin.MapView.Core.Logging;
 using Ixdalin.MapView.Core.Policies;
 using AccessResources = Ixdalin.MapViewer.Access.Properties.Resources;
 using CoreResources = Ixdalin.MapView.Core.Desktop.Properties.Resources;

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Ixdalin.MapView.Client;
+using Ixdalin.MapView.Client.Models;
+using Ixdalin.MapView.Core.Authorization;
+using Ixdalin.MapView.Core.Desktop;
+using Ixdalin.MapView.Core.Notifications;
+using Ixdalin.MapView.Core.SceneNodes;
+using Ixdalin.MapViewer.Access.Extensions;
+using Serilog;
+
+namespace Ixdalin.MapViewer.Access.Tests
+{
+    /// <summary>
+    /// Plays the host: creates the module and joins it with the stand-in services, as the host does.
+    /// </summary>
+    internal sealed class TestHost
+    {
+        public TestHost()
+        {
+            Client = new InMemoryMapViewClient(Data);
+            Module = new AccessMapViewerModule(Log.Logger);
+        }
+
+        public ClientDataSet Data { get; } = new ClientDataSet();
+
+        public Dictionary<string, string> Options { get; } = new Dictionary<string, string>();
+
+        public NotificationProxy Proxy { get; } = new NotificationProxy();
+
+        public InMemoryMapViewClient Client { get; }
+
+        public AccessMapViewerModule Module { get; }
+
+        public async Task<bool> StartAsync()
+        {
+            await Proxy.ConnectAsync();
+            return await Module.InitializeAsync(new ModuleOptionsProvider(Options), null, null, new SessionProvider(new Session(Client)), null, Proxy);
+        }
+
+        public TestHost Type(string id, string family = null)
+        {
+            Data.DeviceTypes.Add(new DeviceType { Id = id, Name = id + " type", DeviceFamily = family ?? "DeviceFamilies.Door", DomainId = AccessConstants.DomainId });
+            return this;
+        }
+
+        public TestHost Device(string id, string typeId, string parentId = null, params (string Key, string Value)[] properties)
+        {
+            Data.Devices.Add(new Device
+            {
+                Id = id, Name = id, DeviceTypeId = typeId, ParentDeviceId = parentId, DomainId = AccessConstants.DomainId,
+                Properties = properties.ToDictionary(p => p.Key, p => p.Value)
+            });
+            return this;
+        }
+
+        public TestHost State(string sourceId, string typeId, string value, int minute = 0)
+        {
+            Data.States.Add(At(minute, sourceId, typeId, value));
+            return this;
+        }
+
+        public static State At(int minute, string sourceId, string typeId, string value)
+        {
+            return new State(new DateTimeOffset(2026, 1, 1, 12, minute, 0, TimeSpan.Zero), sourceId, null, typeId, value);
+        }
+
+        public async Task<Dictionary<string, SceneNode>> NodesAsync()
+        {
+            return (await Module.SceneNodeProvider.GetAllAsync()).Cast<SceneNode>().ToDictionary(n => n.Id);
+        }
+
+        public async Task<Ixdalin.MapView.Core.Desktop.SceneNodes.SceneNodeVisual> VisualAsync(string typeId, string id = "node", string moduleId = null)
+        {
+            return await Module.SceneNodeVisualProvider.GetAsync(new SceneNode(id, null, moduleId ?? AccessConstants.ModuleId, id, typeId, null, null, null, SceneNodeCategory.Sensor, null));
+        }
+    }
+}
