@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Ixdalin.MapView.Client;
 using Ixdalin.MapView.Client.Models;
@@ -70,9 +71,23 @@ namespace Ixdalin.MapViewer.Access
             }
         }
 
-        public Task<CommandResult> ExecuteBulkAsync(string commandId, string[] elementIds, CommandContext context)
+        public async Task<CommandResult> ExecuteBulkAsync(string commandId, string[] elementIds, CommandContext context)
         {
-            throw new NotImplementedException();
+            // Without element ids, ExecuteAsync gives its 400 result for the missing id.
+            if (elementIds == null || elementIds.Length == 0)
+            {
+                return await ExecuteAsync(commandId, null, context);
+            }
+
+            // Every element is commanded through ExecuteAsync; the first failure is returned, else
+            // the last success.
+            var results = new List<CommandResult>();
+            foreach (var elementId in elementIds)
+            {
+                results.Add(await ExecuteAsync(commandId, elementId, context));
+            }
+
+            return results.FirstOrDefault(r => r?.Success == false) ?? results.Last();
         }
 
         private Ixdalin.MapView.Client.Models.CommandContext AsAccessCommandContext(CommandContext commandContext)

@@ -52,8 +52,8 @@ namespace Ixdalin.MapViewer.Access
             if (devices.Count > 0)
             {
                 // Each pair is (main MAC, redundant MAC). The redundant one is moved under its
-                // main MAC and placed before that MAC's first existing child. If the main MAC has
-                // no children yet, the redundant device is simply dropped from the list.
+                // main MAC and placed before that MAC's first existing child, or right after the
+                // main MAC when it has no children yet.
                 foreach (var (item1, item2) in GetRedundantMacs(devices))
                 {
                     item2.ParentDeviceId = item1.Id;
@@ -63,6 +63,10 @@ namespace Ixdalin.MapViewer.Access
                     {
                         var idx = devices.IndexOf(child);
                         devices.Insert(idx, item2);
+                    }
+                    else
+                    {
+                        devices.Insert(devices.IndexOf(item1) + 1, item2);
                     }
                 }
 

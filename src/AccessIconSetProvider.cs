@@ -85,13 +85,11 @@ namespace Ixdalin.MapViewer.Access
                 throw new ArgumentNullException(nameof(deviceTypeId));
             }
 
-            // The comparison ignores case but the lookup below uses the id as given, so only the
-            // exact spelling "AMC" reaches the entry. "amc" would pass the check and then throw
-            // KeyNotFoundException.
+            // The comparison ignores case, so any spelling of "AMC" reaches the entry.
             if (string.Equals(deviceTypeId, "AMC", StringComparison.InvariantCultureIgnoreCase))
             {
                 // this is a device family name which is valid to be known as reported by OffLoadedState
-                return _iconSets[deviceTypeId];
+                return _iconSets["AMC"];
             }
 
             // Every other id needs a cache round trip, so this call can be slow or fail; a null

@@ -41,15 +41,14 @@ namespace Ixdalin.MapViewer.Access
         /// </summary>
         public Task<bool> InitializeAsync(IModuleOptionsProvider provider, IMapViewPolicy policy, IVersionRepository versionRepository, ISessionProvider sessionProvider, IDialogService dialogService, INotificationProxy notificationProxy)
         {
-            var username = provider.GetOptionValue(nameof(Options.UserName));
+            var username = provider.GetOptionValue("User name");
             if (!string.IsNullOrEmpty(username))
             {
                 Options.UserName = username;
             }
 
-            // The key here is "AuthorityUriAddress", not the property name used for the user name,
-            // so renaming Options.Authority does not change which setting is read.
-            var authority = provider.GetOptionValue("AuthorityUriAddress");
+            // The keys read are the option names declared in AccessModuleOptions.GetOptionDefinitions.
+            var authority = provider.GetOptionValue("Authority address");
             if (!string.IsNullOrEmpty(authority))
             {
                 Options.Authority = authority;

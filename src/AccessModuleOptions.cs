@@ -18,8 +18,8 @@ namespace Ixdalin.MapViewer.Access
         }
 
         /// <summary>
-        /// These display names differ from the keys read in AccessModuleContext, so changing one
-        /// side does not change the other.
+        /// The host keeps each value under its option's name, and AccessModuleContext reads it by
+        /// that name, so a name changed here must change there too.
         /// </summary>
         public static OptionDefinition[] GetOptionDefinitions()
         {

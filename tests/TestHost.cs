@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Ixdalin.MapView.Client;
 using Ixdalin.MapView.Client.Models;
@@ -10,6 +11,10 @@ using Ixdalin.MapView.Core.Notifications;
 using Ixdalin.MapView.Core.SceneNodes;
 using Ixdalin.MapViewer.Access.Extensions;
 using Serilog;
+
+// The module's state specifications are static and take their localized names from the module that
+// initializes last, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Ixdalin.MapViewer.Access.Tests
 {
@@ -34,10 +39,28 @@ namespace Ixdalin.MapViewer.Access.Tests
 
         public AccessMapViewerModule Module { get; }
 
-        public async Task<bool> StartAsync()
+        /// <summary>
+        /// Initializes the module as the host does, with the notification proxy connected first unless told otherwise.
+        /// </summary>
+        public async Task<bool> StartAsync(bool connect = true)
         {
-            await Proxy.ConnectAsync();
+            if (connect)
+            {
+                await Proxy.ConnectAsync();
+            }
+
             return await Module.InitializeAsync(new ModuleOptionsProvider(Options), null, null, new SessionProvider(new Session(Client)), null, Proxy);
+        }
+
+        /// <summary>
+        /// The options that reached the module's context.
+        /// </summary>
+        public AccessModuleOptions ModuleOptions =>
+            ((AccessModuleContext)typeof(AccessMapViewerModule).GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Module)).Options;
+
+        public Task PublishAsync(string sourceId, string typeId, string value, int minute = 0)
+        {
+            return Proxy.PublishAsync(At(minute, sourceId, typeId, value));
         }
 
         public TestHost Type(string id, string family = null)
@@ -67,9 +90,14 @@ namespace Ixdalin.MapViewer.Access.Tests
             return new State(new DateTimeOffset(2026, 1, 1, 12, minute, 0, TimeSpan.Zero), sourceId, null, typeId, value);
         }
 
+        public async Task<IEnumerable<SceneNode>> SceneNodesAsync()
+        {
+            return (await Module.SceneNodeProvider.GetAllAsync()).Cast<SceneNode>();
+        }
+
         public async Task<Dictionary<string, SceneNode>> NodesAsync()
         {
-            return (await Module.SceneNodeProvider.GetAllAsync()).Cast<SceneNode>().ToDictionary(n => n.Id);
+            return (await SceneNodesAsync()).ToDictionary(n => n.Id);
         }
 
         public async Task<Ixdalin.MapView.Core.Desktop.SceneNodes.SceneNodeVisual> VisualAsync(string typeId, string id = "node", string moduleId = null)
