@@ -159,9 +159,9 @@ namespace Ixdalin.MapView.Core.Notifications
     {
         private readonly List<(Func<State, Task> OnState, Func<Task> OnConnected)> _subscribers = new List<(Func<State, Task>, Func<Task>)>();
 
-        public IStatesNotification States => this;
+        private bool _connected;
 
-        public bool IsConnected { get; private set; }
+        public IStatesNotification States => this;
 
         public async Task<IAsyncDisposable> SubscribeAsync(Func<State, Task> onState, Func<Task> onConnected = null)
         {
@@ -171,7 +171,7 @@ namespace Ixdalin.MapView.Core.Notifications
                 _subscribers.Add(subscriber);
             }
 
-            if (IsConnected && onConnected != null)
+            if (_connected && onConnected != null)
             {
                 await onConnected();
             }
@@ -192,7 +192,7 @@ namespace Ixdalin.MapView.Core.Notifications
         /// </summary>
         public async Task ConnectAsync()
         {
-            IsConnected = true;
+            _connected = true;
             foreach (var subscriber in Snapshot().Where(s => s.OnConnected != null))
             {
                 await subscriber.OnConnected();
