@@ -55,7 +55,7 @@ namespace Ixdalin.MapView.Core.Desktop.ViewModels
     /// </summary>
     public class MapItemViewModel : BaseEditorViewModel
     {
-        private Color _backgroundColor = BackgroundDefault;
+        private Color _backgroundColor;
 
         protected MapItemViewModel(MapElement mapElement)
         {

@@ -12,14 +12,9 @@ namespace Ixdalin.MapViewer.Access.Tests
     /// </summary>
     public class StatesTests
     {
-        private static async Task<TestHost> StartAsync(params (string Id, string Type)[] devices)
+        private static async Task<TestHost> StartAsync()
         {
-            var host = new TestHost().Type("DOOR").Type("MAC");
-            foreach (var device in devices)
-            {
-                host.Device(device.Id, device.Type);
-            }
-
+            var host = new TestHost().Type("DOOR").Device("door", "DOOR");
             await host.StartAsync();
             return host;
         }
@@ -32,7 +27,7 @@ namespace Ixdalin.MapViewer.Access.Tests
         [Fact]
         public async Task StateWithoutSpecificationIsKeptWithoutVisual()
         {
-            var host = await StartAsync(("door", "DOOR"));
+            var host = await StartAsync();
 
             await host.PublishAsync("door", "DOOR", "CLOSED");
 
@@ -58,7 +53,7 @@ namespace Ixdalin.MapViewer.Access.Tests
         [Fact]
         public async Task OlderStateKeepsTheNewerVisualAndANewerOneReplacesIt()
         {
-            var host = await StartAsync(("door", "DOOR"));
+            var host = await StartAsync();
 
             await host.PublishAsync("door", "DOOR", "OPEN", minute: 10);
             await host.PublishAsync("door", "DOOR", "CLOSED", minute: 5);
@@ -72,7 +67,7 @@ namespace Ixdalin.MapViewer.Access.Tests
         [Fact]
         public async Task EachStateKeyHoldsItsOwnVisual()
         {
-            var host = await StartAsync(("door", "DOOR"));
+            var host = await StartAsync();
 
             await host.PublishAsync("door", "DOOR", "OPEN");
             await host.PublishAsync("door", "TAMPER", "ALERT");
@@ -83,7 +78,7 @@ namespace Ixdalin.MapViewer.Access.Tests
         [Fact]
         public async Task EmptyStateIsIgnored()
         {
-            var host = await StartAsync(("door", "DOOR"));
+            var host = await StartAsync();
             var calls = 0;
             await host.Module.SceneNodeVisualProvider.SubscribeAsync(_ => { calls++; return Task.CompletedTask; });
 
