@@ -52,19 +52,19 @@ namespace Ixdalin.MapViewer.Access
         /// </summary>
         public async Task<IEnumerable<IAccessArea>> GetAllAsync()
         {
+            var client = _context.SessionProvider.GetCurrentSession()?.MapViewClient;
+            if (client == null)
+            {
+                // A missing session or client yields null rather than an empty list, so callers
+                // must check for null.
+                return null;
+            }
+
             // Areas whose id starts with "FF" are excluded. Substring throws on ids shorter than
             // two characters.
             var listAreas = (await _cache.GetAreasAsync())
                             .Where(a => a.Id.Substring(0, 2) != "FF")
                             .ToList();
-
-            var client = _context.SessionProvider.GetCurrentSession().MapViewClient;
-            if (client == null)
-            {
-                // A missing client yields null rather than an empty list, so callers must check
-                // for null.
-                return null;
-            }
 
             var stateTypeIds = new[] { AREA_STATE_TYPEID_RANGE, AREA_STATE_TYPEID_IDS };
             var states = await client.States.GetAllAsync(null, stateTypeIds);
@@ -79,9 +79,9 @@ namespace Ixdalin.MapViewer.Access
                 {
                     case AREA_STATE_TYPEID_RANGE:
                         // This assignment adds a key for a state source that is not a listed area,
-                        // but that key is never read. int.Parse throws on a non-numeric value,
-                        // unlike the TryParse used for live updates.
-                        dictAreaCount[state.SourceId] = int.Parse(state.Value ?? "0");
+                        // but that key is never read. An empty or non-numeric value counts as 0, as
+                        // for live updates.
+                        dictAreaCount[state.SourceId] = int.TryParse(state.Value, out var count) ? count : 0;
                         break;
                     case AREA_STATE_TYPEID_IDS:
                         // Only the exact value "ARMED" counts as armed; any other value means not

@@ -43,7 +43,7 @@ namespace Ixdalin.MapViewer.Access
 
             // The client comes from the current session on every call, so commands always use
             // whichever session is active now.
-            var client = _context.SessionProvider.GetCurrentSession().MapViewClient;
+            var client = _context.SessionProvider.GetCurrentSession()?.MapViewClient;
             if (client == null)
             {
                 return new CommandResult

@@ -88,7 +88,6 @@ namespace Ixdalin.MapView.Core.Policies
 
 namespace Ixdalin.MapView.Core.Authorization
 {
-    using System;
     using Ixdalin.MapView.Client;
 
     public interface ISession
@@ -115,7 +114,7 @@ namespace Ixdalin.MapView.Core.Authorization
     }
 
     /// <summary>
-    /// Hands out the one current session.
+    /// Hands out the one current session, or null while none is active.
     /// </summary>
     public class SessionProvider : ISessionProvider
     {
@@ -123,7 +122,7 @@ namespace Ixdalin.MapView.Core.Authorization
 
         public SessionProvider(ISession session)
         {
-            _session = session ?? throw new ArgumentNullException(nameof(session));
+            _session = session;
         }
 
         public ISession GetCurrentSession()

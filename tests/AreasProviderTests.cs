@@ -33,15 +33,28 @@ namespace Ixdalin.MapViewer.Access.Tests
         }
 
         [Fact]
-        public async Task UnparsableLiveCounterIsReportedAsZero()
+        public async Task UnparsableCounterIsZeroWhenLoadedAndWhenLive()
         {
-            var host = await StartAsync();
+            var host = new TestHost().State("A1", "AREA_RANGE", "many");
+            host.Data.Areas.Add(new Area { Id = "A1", DomainId = "ACE" });
+            await host.StartAsync();
             var counters = new List<int>();
             await host.Module.AccessAreasProvider.SubscribeAsync((_, c) => { counters.Add(c); return Task.CompletedTask; }, (_, _) => Task.CompletedTask);
 
+            Assert.Equal(0, Assert.Single(await host.Module.AccessAreasProvider.GetAllAsync()).Counter);
             await host.PublishAsync("A1", "AREA_RANGE", "many");
 
             Assert.Equal(new[] { 0 }, counters);
+        }
+
+        [Fact]
+        public async Task AreasBeforeASessionIsActiveAreNull()
+        {
+            var host = new TestHost { Session = null };
+            host.Data.Areas.Add(new Area { Id = "A1", DomainId = "ACE" });
+            await host.StartAsync();
+
+            Assert.Null(await host.Module.AccessAreasProvider.GetAllAsync());
         }
 
         [Fact]

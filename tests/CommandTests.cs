@@ -65,14 +65,17 @@ namespace Ixdalin.MapViewer.Access.Tests
         }
 
         [Fact]
-        public async Task SessionWithoutClientGivesError500()
+        public async Task NoSessionOrASessionWithoutClientGivesError500()
         {
-            var module = new TestHost().Module;
-            await module.InitializeAsync(new ModuleOptionsProvider(new Dictionary<string, string>()), null, null, new SessionProvider(new Session(null)), null, new NotificationProxy());
+            foreach (var session in new[] { null, new Session(null) })
+            {
+                var module = new TestHost().Module;
+                await module.InitializeAsync(new ModuleOptionsProvider(new Dictionary<string, string>()), null, null, new SessionProvider(session), null, new NotificationProxy());
 
-            var result = await module.CommandBroker.ExecuteAsync("DoorBlock", "door");
+                var result = await module.CommandBroker.ExecuteAsync("DoorBlock", "door");
 
-            Assert.Equal((false, 500), (result.Success, result.Error.Code));
+                Assert.Equal((false, 500), (result.Success, result.Error.Code));
+            }
         }
 
         [Fact]

@@ -26,8 +26,14 @@ namespace Ixdalin.MapViewer.Access.Tests
         public TestHost()
         {
             Client = new InMemoryMapViewClient(Data);
+            Session = new Session(Client);
             Module = new AccessMapViewerModule(Log.Logger);
         }
+
+        /// <summary>
+        /// The session that the host hands out; null while none is active.
+        /// </summary>
+        public Session Session { get; set; }
 
         public ClientDataSet Data { get; } = new ClientDataSet();
 
@@ -49,7 +55,7 @@ namespace Ixdalin.MapViewer.Access.Tests
                 await Proxy.ConnectAsync();
             }
 
-            return await Module.InitializeAsync(new ModuleOptionsProvider(Options), null, null, new SessionProvider(new Session(Client)), null, Proxy);
+            return await Module.InitializeAsync(new ModuleOptionsProvider(Options), null, null, new SessionProvider(Session), null, Proxy);
         }
 
         /// <summary>

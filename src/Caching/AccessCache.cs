@@ -86,12 +86,12 @@ namespace Ixdalin.MapViewer.Access.Caching
                 // The result is materialised to a list so that later enumeration does not query
                 // again.
                 _commandTypes = commandtypes.ToList();
+                return _commandTypes;
             }
             finally
             {
                 _lock.Release();
             }
-            return _commandTypes;
         }
 
         public async Task<IEnumerable<DeviceType>> GetDeviceTypesAsync()
@@ -148,13 +148,12 @@ namespace Ixdalin.MapViewer.Access.Caching
                     .QueryAllAsync("ACE", null, null);
                 // Entries are keyed by Id. A duplicate Id throws and leaves _devices null.
                 _devices = devices.ToDictionary(e => e.Id);
+                return _devices.Values;
             }
             finally
             {
                 _lock.Release();
             }
-
-            return _devices.Values;
         }
 
         [ItemCanBeNull]
@@ -199,13 +198,12 @@ namespace Ixdalin.MapViewer.Access.Caching
                     .QueryAllAsync("ACE", null);
                 // Entries are keyed by Id. A duplicate Id throws and leaves _areas null.
                 _areas = areas.ToDictionary(e => e.Id);
+                return _areas.Values;
             }
             finally
             {
                 _lock.Release();
             }
-
-            return _areas.Values;
         }
         
         public async Task<IEnumerable<StateType>> GetStateTypesAsync()

@@ -121,9 +121,9 @@ namespace Ixdalin.MapViewer.Access.States
         /// </summary>
         private async Task LoadInitialStatesAsync()
         {
-            var mapViewClient = _context.SessionProvider.GetCurrentSession().MapViewClient;
+            var mapViewClient = _context.SessionProvider.GetCurrentSession()?.MapViewClient;
 
-            // With no client in the current session there is nothing to query; the load waits for
+            // With no session or no client in it there is nothing to query; the load waits for
             // the next connect.
             if (mapViewClient == null)
                 return;
@@ -214,19 +214,14 @@ namespace Ixdalin.MapViewer.Access.States
                     stateModel = new StateModel(state);
                     _stateModels.Add(state.SourceId, stateModel);
                 }
-                else
-                {
-                    stateModel.State = state;
-                }
 
                 oldVisual = stateModel.StateVisuals.FirstOrDefault(e => e.Specification.Descriptor.StateKey.Equals(descriptor.StateKey));
 
                 if (oldVisual != null)
                 {
                     // A stored visual strictly newer than the incoming state wins and the update
-                    // is dropped; equal timestamps still replace, so a reload after reconnect can
-                    // overwrite with the same data. Note the model's State was already overwritten
-                    // above even when the visual is kept.
+                    // is dropped, and the model keeps its State; equal timestamps still replace, so
+                    // a reload after reconnect can overwrite with the same data.
                     if (oldVisual.LastChanged > state.LastUpdated)
                     {
                         _logger.Verbose($"Received state is older: {oldVisual.LastChanged} >= {state.LastUpdated}]");
@@ -238,6 +233,8 @@ namespace Ixdalin.MapViewer.Access.States
                     // key simply ends up with no visual.
                     stateModel.StateVisuals.Remove(oldVisual);
                 }
+
+                stateModel.State = state;
 
                 if (stateVisual != null)
                 {
