@@ -54,19 +54,18 @@ namespace Ixdalin.MapViewer.Access
                 // Each pair is (main MAC, redundant MAC). The redundant one is moved under its
                 // main MAC and placed before that MAC's first existing child, or right after the
                 // main MAC when it has no children yet.
-                foreach (var (item1, item2) in GetRedundantMacs(devices))
+                foreach (var (mainMac, redundantMac) in GetRedundantMacs(devices))
                 {
-                    item2.ParentDeviceId = item1.Id;
-                    devices.Remove(item2);
-                    var child = devices.FirstOrDefault(d => d.ParentDeviceId == item1.Id);
+                    redundantMac.ParentDeviceId = mainMac.Id;
+                    devices.Remove(redundantMac);
+                    var child = devices.FirstOrDefault(d => d.ParentDeviceId == mainMac.Id);
                     if (child != null)
                     {
-                        var idx = devices.IndexOf(child);
-                        devices.Insert(idx, item2);
+                        devices.Insert(devices.IndexOf(child), redundantMac);
                     }
                     else
                     {
-                        devices.Insert(devices.IndexOf(item1) + 1, item2);
+                        devices.Insert(devices.IndexOf(mainMac) + 1, redundantMac);
                     }
                 }
 
