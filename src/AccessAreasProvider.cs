@@ -97,7 +97,7 @@ namespace Ixdalin.MapViewer.Access
                 // A missing "MaxNo" means 0. A value that is present but not numeric throws.
                 var maxNo = area.Properties.TryGetValue("MaxNo", out var sMax) ? int.Parse(sMax) : 0;
 
-                var accessArea = new AccessArea(
+                return new AccessArea(
                     area.Id,
                     area.ParentAreaId,
                     area.Name,
@@ -107,8 +107,6 @@ namespace Ixdalin.MapViewer.Access
                     maxNo,
                     dictAreaCount[area.Id],
                     dictAreasArmed[area.Id]);
-
-                return accessArea;
             }).ToList();
         }
 

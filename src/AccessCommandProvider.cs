@@ -89,7 +89,7 @@ namespace Ixdalin.MapViewer.Access
                 _logger.Warning($"Could not get command info (menu group) for {commandStatus.CommandTypeId}");
             }
 
-            var result = new CommandDescriptor()
+            return new CommandDescriptor()
             {
                 Id = commandStatus.CommandTypeId,
                 Name = commandTypes[commandStatus.CommandTypeId].Name,
@@ -98,8 +98,6 @@ namespace Ixdalin.MapViewer.Access
                 CanExecute = commandStatus.CanExecute,
                 ReasonText = commandStatus.CanExecute ? string.Empty : commandStatus.ReasonText
             };
-
-            return result;
         }
 
         /// <summary>

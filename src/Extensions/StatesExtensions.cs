@@ -37,7 +37,7 @@ namespace Ixdalin.MapViewer.Access.Extensions
             }
             while (cursor != null);
 
-            return states as IList<State>;
+            return states;
         }
     }
 }

@@ -134,7 +134,7 @@ namespace Ixdalin.MapViewer.Access.States
             var areas = await _cache.GetAreasAsync();
             var areaIds = areas.Select(x => x.Id).ToList();
 
-            var allIds = areaIds.ToList().Concat(deviceIds);
+            var allIds = areaIds.Concat(deviceIds);
 
             _logger.Verbose("Retrieved {0} areas {1} devices", areaIds.Count, deviceIds.Count);
             var result = await mapViewClient.States.GetAllAsync(allIds.ToList(), null);
