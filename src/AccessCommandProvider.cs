@@ -57,7 +57,7 @@ namespace Ixdalin.MapViewer.Access
                 // Only commands whose reason is None or NotRequested are kept; any other reason
                 // means the command is blocked and hidden from the menu. Commands that are shown
                 // can still carry CanExecute = false.
-                var response = (await session.MapViewClient.DeviceCommands.QueryContextAsync("ACE", deviceId))
+                var response = (await session.MapViewClient.DeviceCommands.QueryContextAsync(AccessConstants.DomainId, deviceId))
                     .Results
                     .Where(c => c.ReasonType == Client.Models.ReasonType.None || c.ReasonType == Client.Models.ReasonType.NotRequested) // Filter NOT_REQUESTED command when state if changing
                     .Select(x => AsCommandDescriptor(x, commands))
@@ -67,7 +67,7 @@ namespace Ixdalin.MapViewer.Access
             }
             catch (Exception e)
             {
-                // The domain "ACE" is fixed, matching the query below.
+                // The domain "ACE" is fixed, matching the query above.
                 _logger.Error(e, $"Error retrieving commands descriptors for device: {deviceId} and domain: ACE");
                 // Any failure, including a missing command type, yields an empty list rather than
                 // a partial one.

@@ -82,7 +82,7 @@ namespace Ixdalin.MapViewer.Access.Caching
                     return _commandTypes;
                 }
                 var commandtypes = await _context.SessionProvider.GetCurrentSession().MapViewClient.CommandTypes
-                    .QueryAllAsync("ACE", null, null, null);
+                    .QueryAllAsync(AccessConstants.DomainId, null, null, null);
                 // The result is materialised to a list so that later enumeration does not query
                 // again.
                 _commandTypes = commandtypes.ToList();
@@ -105,7 +105,7 @@ namespace Ixdalin.MapViewer.Access.Caching
                 }
 
                 var deviceTypes = await _context.SessionProvider.GetCurrentSession().MapViewClient.DeviceTypes
-                    .QueryAsync("ACE", null, null, null, null);
+                    .QueryAsync(AccessConstants.DomainId, null, null, null, null);
                 // Entries are keyed by Id. Duplicate Ids from the server make ToDictionary throw,
                 // and in that case nothing is cached.
                 _deviceTypes = deviceTypes.Results.ToDictionary(e => e.Id);
@@ -145,7 +145,7 @@ namespace Ixdalin.MapViewer.Access.Caching
                 }
                 
                 var devices = await _context.SessionProvider.GetCurrentSession().MapViewClient.Devices
-                    .QueryAllAsync("ACE", null, null);
+                    .QueryAllAsync(AccessConstants.DomainId, null, null);
                 // Entries are keyed by Id. A duplicate Id throws and leaves _devices null.
                 _devices = devices.ToDictionary(e => e.Id);
                 return _devices.Values;
@@ -195,7 +195,7 @@ namespace Ixdalin.MapViewer.Access.Caching
                 }
                 
                 var areas = await _context.SessionProvider.GetCurrentSession().MapViewClient.Areas
-                    .QueryAllAsync("ACE", null);
+                    .QueryAllAsync(AccessConstants.DomainId, null);
                 // Entries are keyed by Id. A duplicate Id throws and leaves _areas null.
                 _areas = areas.ToDictionary(e => e.Id);
                 return _areas.Values;

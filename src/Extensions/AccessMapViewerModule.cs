@@ -56,7 +56,7 @@ namespace Ixdalin.MapViewer.Access.Extensions
         /// <value>
         /// The name of the module.
         /// </value>
-        public string ModuleName { get; } = "Access Control";
+        public string ModuleName { get; } = AccessConstants.ModuleName;
 
         /// <summary>
         /// Gets the module options provider.
