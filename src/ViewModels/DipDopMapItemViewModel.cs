@@ -297,24 +297,24 @@ namespace Ixdalin.MapViewer.Access.ViewModels
         {
             get
             {
-                string s;
+                string toolTip;
                 if (_valueIsSet)
                 {
                     // An empty configured name falls back to the localized contact text.
-                    s = string.IsNullOrEmpty(StateNameSet) ? AccessResources.ContactIsSet : StateNameSet;
+                    toolTip = string.IsNullOrEmpty(StateNameSet) ? AccessResources.ContactIsSet : StateNameSet;
                 }
                 else
                 {
-                    s = string.IsNullOrEmpty(StateNameNotSet) ? AccessResources.ContactIsNotSet : StateNameNotSet;
+                    toolTip = string.IsNullOrEmpty(StateNameNotSet) ? AccessResources.ContactIsNotSet : StateNameNotSet;
                 }
 
                 if (_dateLastChange.HasValue)
                 {
                     // The change time is shown in local time in the short "g" format, for example
                     // "3/4/2024 2:05 PM" on an en-US system.
-                    s += $"\n{CoreResources.MapItemToolTip_ChangedAt} {_dateLastChange.Value.ToLocalTime():g}";
+                    toolTip += $"\n{CoreResources.MapItemToolTip_ChangedAt} {_dateLastChange.Value.ToLocalTime():g}";
                 }
-                return s;
+                return toolTip;
             }
         }
         #endregion
@@ -491,15 +491,15 @@ namespace Ixdalin.MapViewer.Access.ViewModels
             var state = await _statesRepository.GetAsync(MapElement.Id);
             // Only the first visual whose state key is "LAC_SIGNAL" decides the set/not-set state;
             // a missing state or no matching visual counts as not set.
-            StateVisual ?roleCheck = state?.StateVisuals.FirstOrDefault(v => v.Specification.Descriptor.StateKey == "LAC_SIGNAL");
+            StateVisual ?signalVisual = state?.StateVisuals.FirstOrDefault(v => v.Specification.Descriptor.StateKey == "LAC_SIGNAL");
 
-            if (roleCheck!=null)
+            if (signalVisual!=null)
             {
                 //We have state data
-                _dateLastChange = roleCheck.LastChanged;
+                _dateLastChange = signalVisual.LastChanged;
             }
             // Any value other than "SIGNAL_SET", including a missing signal, is shown as not set.
-            _valueIsSet = roleCheck!=null && roleCheck.Specification.Descriptor.StateValue==@"SIGNAL_SET";
+            _valueIsSet = signalVisual!=null && signalVisual.Specification.Descriptor.StateValue==@"SIGNAL_SET";
 
             // The icon set is rebuilt only after its name setter has cleared the cached instance
             // to null, so changing the name forces a reload here.
