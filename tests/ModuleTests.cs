@@ -12,9 +12,9 @@ using CommandContext = Ixdalin.MapView.Core.Commands.CommandContext;
 namespace Ixdalin.MapViewer.Access.Tests
 {
     /// <summary>
-    /// One test a job of the module, reached through the module as the host reaches it.
+    /// One test for each service that the module gives the host, reached as the host reaches it.
     /// </summary>
-    public class JobTests
+    public class ModuleTests
     {
         private static TestHost DoorSite()
         {
