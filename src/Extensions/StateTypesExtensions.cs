@@ -22,9 +22,9 @@ namespace Ixdalin.MapViewer.Access.Extensions
             {
                 // An exception from any page drops the partial list; cancellation is checked by
                 // the query call on each page.
-                StateTypeQueryResponse allActiveStates = await operations.QueryAsync(cursor: cursor, apiVersion: apiVersion, cancellationToken: cancellationToken).ConfigureAwait(false);
-                stateTypes.AddRange(allActiveStates.StateTypes);
-                cursor = allActiveStates.NextCursor;
+                StateTypeQueryResponse response = await operations.QueryAsync(cursor: cursor, apiVersion: apiVersion, cancellationToken: cancellationToken).ConfigureAwait(false);
+                stateTypes.AddRange(response.StateTypes);
+                cursor = response.NextCursor;
             }
             while (cursor != null);
 

@@ -31,9 +31,9 @@ namespace Ixdalin.MapViewer.Access.Extensions
 
                 // An exception from any page ends the loop and discards the states gathered so
                 // far.
-                StateQueryResponse allActiveStates = await operations.QueryAsync(apiVersion, queryInput, cancellationToken).ConfigureAwait(false);
-                states.AddRange(allActiveStates.States);
-                cursor = allActiveStates.NextCursor;
+                StateQueryResponse response = await operations.QueryAsync(apiVersion, queryInput, cancellationToken).ConfigureAwait(false);
+                states.AddRange(response.States);
+                cursor = response.NextCursor;
             }
             while (cursor != null);
 

@@ -251,12 +251,12 @@ namespace Ixdalin.MapViewer.Access.States
 				return;
 			}
 
-			List<StateType> states = (await _cache.GetStateTypesAsync()).ToList();
+			List<StateType> stateTypes = (await _cache.GetStateTypesAsync()).ToList();
 
 			// ToDictionary throws if two state value types share a type id and value id. Keys are
 			// built from the server ids and have to equal the descriptors used in Map for the
 			// lookup below to match.
-			_stateValueTypes = states.SelectMany(e => e.StateValueTypes).ToDictionary(
+			_stateValueTypes = stateTypes.SelectMany(e => e.StateValueTypes).ToDictionary(
 				e => new StateDescriptor(e.StateTypeId, e.Id));
 
 			// fill localized state names
