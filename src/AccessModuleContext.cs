@@ -41,14 +41,13 @@ namespace Ixdalin.MapViewer.Access
         /// </summary>
         public Task<bool> InitializeAsync(IModuleOptionsProvider provider, IMapViewPolicy policy, IVersionRepository versionRepository, ISessionProvider sessionProvider, IDialogService dialogService, INotificationProxy notificationProxy)
         {
-            var username = provider.GetOptionValue("User name");
+            var username = provider.GetOptionValue(AccessModuleOptions.UserNameOptionName);
             if (!string.IsNullOrEmpty(username))
             {
                 Options.UserName = username;
             }
 
-            // The keys read are the option names declared in AccessModuleOptions.GetOptionDefinitions.
-            var authority = provider.GetOptionValue("Authority address");
+            var authority = provider.GetOptionValue(AccessModuleOptions.AuthorityOptionName);
             if (!string.IsNullOrEmpty(authority))
             {
                 Options.Authority = authority;

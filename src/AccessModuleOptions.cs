@@ -4,6 +4,12 @@ namespace Ixdalin.MapViewer.Access
 
     public class AccessModuleOptions
     {
+        /// <summary>
+        /// The option names under which the host keeps the values that AccessModuleContext reads.
+        /// </summary>
+        public const string AuthorityOptionName = "Authority address";
+        public const string UserNameOptionName = "User name";
+
         public string Authority { get; set; }
 
         public string UserName { get; set; }
@@ -18,8 +24,7 @@ namespace Ixdalin.MapViewer.Access
         }
 
         /// <summary>
-        /// The host keeps each value under its option's name, and AccessModuleContext reads it by
-        /// that name, so a name changed here must change there too.
+        /// The host keeps each value under its option's name.
         /// </summary>
         public static OptionDefinition[] GetOptionDefinitions()
         {
@@ -27,13 +32,13 @@ namespace Ixdalin.MapViewer.Access
             {
                 new OptionDefinition
                 {
-                    Name = "Authority address",
+                    Name = AuthorityOptionName,
                     Description = "The address to the Ixdalin Identity Server (e.g. https://localhost:44333/)",
                     IsRequired = true, OptionType = OptionType.String
                 },
                 new OptionDefinition
                 {
-                    Name = "User name", Description = "Operator name.", IsRequired = true, OptionType = OptionType.String
+                    Name = UserNameOptionName, Description = "Operator name.", IsRequired = true, OptionType = OptionType.String
                 },
             };
         }
