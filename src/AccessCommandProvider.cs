@@ -67,8 +67,7 @@ namespace Ixdalin.MapViewer.Access
             }
             catch (Exception e)
             {
-                // The domain "ACE" is fixed, matching the query above.
-                _logger.Error(e, $"Error retrieving commands descriptors for device: {deviceId} and domain: ACE");
+                _logger.Error(e, $"Error retrieving commands descriptors for device: {deviceId} and domain: {AccessConstants.DomainId}");
                 // Any failure, including a missing command type, yields an empty list rather than
                 // a partial one.
                 return new List<CommandDescriptor>();
